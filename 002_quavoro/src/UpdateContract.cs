@@ -30,6 +30,15 @@ public sealed record UpdateSignature(
 	string Algorithm,
 	string Signature);
 
+// Source-generated metadata for ParseManifest and ParseSignature, with the naming rules of
+// UpdateContract.JsonOptions, so a manifest written with JsonOptions reads back.
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true, WriteIndented = true)]
+[JsonSerializable(typeof(UpdateManifest))]
+[JsonSerializable(typeof(UpdateSignature))]
+internal sealed partial class UpdateJsonContext : JsonSerializerContext
+{
+}
+
 public static partial class UpdateContract
 {
 	public const string ManifestSchema = "summer-ninja-update-manifest-v1";
