@@ -261,10 +261,10 @@ internal static class Program
         var parent = Directory.GetParent(current)?.FullName
             ?? throw new InvalidOperationException("客户端安装目录没有可用父目录");
         var rollback = InstallRegistration.NewRollbackPath(current);
-        // The timestamp keeps failed trees from successive attempts apart, but two failures in the
-        // same second collide and MoveDirectoryWithRetry then keeps retrying until it times out.
+        // The GUID suffix keeps failed trees from successive attempts apart, even two failures in
+        // the same second.
         var failedTree = Path.Combine(parent,
-            $"{Path.GetFileName(current)}.failed-{DateTimeOffset.Now:yyyyMMdd-HHmmss}");
+            $"{Path.GetFileName(current)}.failed-{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}");
         var currentMoved = false;
         Process? restarted = null;
         string? healthFile = null;
