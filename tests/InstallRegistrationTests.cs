@@ -18,14 +18,12 @@ public sealed class InstallRegistrationTests
     public void PruneBackupsRemovesOnlyListedFilesOfCompleteOldBackups()
     {
         var install = Path.Combine(TestFiles.NewDirectory(), "quavoro");
-        var backups = new string[3];
-        for (var index = 0; index < backups.Length; index++)
-            backups[index] = InstallRegistration.NewRollbackPath(install);
+        var (old, incomplete, kept) = (InstallRegistration.NewRollbackPath(install),
+            InstallRegistration.NewRollbackPath(install), InstallRegistration.NewRollbackPath(install));
         // The uninstaller, the second executable that a package list must name, carries the same
         // product name as the backup folder ".<name>更新备份".
-        var uninstaller = "卸载" + Path.GetFileName(Path.GetDirectoryName(backups[0]))![1..^4] + ".exe";
+        var uninstaller = "卸载" + Path.GetFileName(Path.GetDirectoryName(old))![1..^4] + ".exe";
         string[] complete = ["quavoro.exe", uninstaller, "client/a.dll"];
-        var (old, incomplete, kept) = (backups[0], backups[1], backups[2]);
         foreach (var (backup, listed) in new[] { (old, complete), (incomplete, complete[..1]), (kept, complete) })
         {
             TestFiles.WriteFiles(backup, [.. complete, "saves/player.dat"]);
