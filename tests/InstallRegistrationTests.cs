@@ -15,6 +15,17 @@ public sealed class InstallRegistrationTests
     }
 
     [Fact]
+    public void TrailingSeparatorNamesTheSameBackupFolderAndLock()
+    {
+        var install = Path.Combine(TestFiles.NewDirectory(), "quavoro");
+        var trailing = install + Path.DirectorySeparatorChar;
+        Assert.Equal(Path.GetDirectoryName(InstallRegistration.NewRollbackPath(install)),
+            Path.GetDirectoryName(InstallRegistration.NewRollbackPath(trailing)));
+        using (InstallRegistration.LockInstallation(trailing))
+            Assert.Throws<IOException>(() => InstallRegistration.LockInstallation(install).Dispose());
+    }
+
+    [Fact]
     public void PruneBackupsRemovesOnlyListedFilesOfCompleteOldBackups()
     {
         var install = Path.Combine(TestFiles.NewDirectory(), "quavoro");

@@ -218,8 +218,9 @@ public static class InstallRegistration
 
     public static string NewRollbackPath(string directory)
     {
-        // Keep the previous package outside the player's visible install tree.
-        var target = Path.GetFullPath(directory);
+        // Keep the previous package outside the player's visible install tree. The trailing
+        // separator is trimmed so the parent is the install folder's parent, not the folder itself.
+        var target = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar);
         var parent = Path.GetDirectoryName(target)!;
         var backups = Path.Combine(parent, ".夏日忍界更新备份");
         Directory.CreateDirectory(backups);
@@ -232,7 +233,7 @@ public static class InstallRegistration
 
     public static FileStream LockInstallation(string directory)
     {
-        var parent = Path.GetDirectoryName(Path.GetFullPath(directory))!;
+        var parent = Path.GetDirectoryName(Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar))!;
         // FileShare.None makes this an exclusive lock: a second updater gets an IOException while
         // the caller keeps the returned stream open. Disposing it releases the lock.
         return new FileStream(Path.Combine(parent, ".summer-ninja-update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
