@@ -189,7 +189,7 @@ internal static class Program
         try
         {
             await DownloadFileAsync(client, new Uri(manifest.Package.Url), packagePath,
-                manifest.Package.Bytes, log, progress, timeout.Token);
+                manifest.Package.Bytes, log, progress, timeout);
             progress?.Report(72, "下载完成，正在检查更新文件");
             var info = new FileInfo(packagePath);
             if (info.Length != manifest.Package.Bytes ||
@@ -438,8 +438,9 @@ internal static class Program
     }
 
     private static async Task DownloadFileAsync(HttpClient client, Uri uri, string destination,
-        long expectedBytes, UpdateLog log, UpdateProgressWindow? progress, CancellationToken cancellationToken)
+        long expectedBytes, UpdateLog log, UpdateProgressWindow? progress, CancellationTokenSource timeout)
     {
+        var cancellationToken = timeout.Token;
         UpdateContract.ValidateDownloadUri(uri.AbsoluteUri);
         log.Write($"DOWNLOAD {uri}");
         using var response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
@@ -458,6 +459,9 @@ internal static class Program
         {
             var read = await input.ReadAsync(buffer, cancellationToken);
             if (read == 0) break;
+            // Each block received restarts the five minutes, so a slow download still completes
+            // while one that stalls is cancelled.
+            timeout.CancelAfter(TimeSpan.FromMinutes(5));
             received += read;
             // Reading stops as soon as the body grows past the signed size, so an oversized
             // response never fills the disk; a short body is caught later by the length check.
