@@ -73,8 +73,7 @@ public static partial class UpdateContract
 	public static UpdateSignature ParseSignature(ReadOnlySpan<byte> json)
 	{
 		UpdateSignature? updateSignature = JsonSerializer.Deserialize(json, UpdateJsonContext.Default.UpdateSignature) ?? throw new InvalidDataException("更新签名为空");
-		// The literals here must stay equal to SignatureSchema and SignatureAlgorithm above.
-		if (!string.Equals(updateSignature.Schema, "summer-ninja-update-signature-v1", StringComparison.Ordinal) || !string.Equals(updateSignature.Algorithm, "ECDSA_P256_SHA256_RFC3279", StringComparison.Ordinal) || string.IsNullOrWhiteSpace(updateSignature.KeyId) || string.IsNullOrWhiteSpace(updateSignature.Signature))
+		if (!string.Equals(updateSignature.Schema, SignatureSchema, StringComparison.Ordinal) || !string.Equals(updateSignature.Algorithm, SignatureAlgorithm, StringComparison.Ordinal) || string.IsNullOrWhiteSpace(updateSignature.KeyId) || string.IsNullOrWhiteSpace(updateSignature.Signature))
 		{
 			throw new InvalidDataException("更新签名格式无效");
 		}
@@ -83,7 +82,7 @@ public static partial class UpdateContract
 
 	public static void ValidateManifest(UpdateManifest manifest)
 	{
-		if (!string.Equals(manifest.Schema, "summer-ninja-update-manifest-v1", StringComparison.Ordinal))
+		if (!string.Equals(manifest.Schema, ManifestSchema, StringComparison.Ordinal))
 		{
 			throw new InvalidDataException("更新清单 schema 无效");
 		}
