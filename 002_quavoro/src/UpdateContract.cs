@@ -131,7 +131,7 @@ public static partial class UpdateContract
 	{
 		// Only HTTPS is accepted, except plain HTTP to a loopback host; any URL carrying a
 		// fragment is rejected.
-		if (!Uri.TryCreate(value, UriKind.Absolute, out var result) || ((result.Scheme != Uri.UriSchemeHttps && (!(result.Scheme == Uri.UriSchemeHttp) || !result.IsLoopback)) || !string.IsNullOrEmpty(result.Fragment)))
+		if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && (uri.Scheme != Uri.UriSchemeHttp || !uri.IsLoopback)) || !string.IsNullOrEmpty(uri.Fragment))
 		{
 			throw new InvalidDataException("更新地址必须使用 HTTPS，本机演练仅允许 loopback HTTP");
 		}
@@ -145,30 +145,30 @@ public static partial class UpdateContract
 		}
 		// Backslashes become forward slashes first, so "a\..\b" is caught by the ".." check; empty
 		// segments from "a//b" are dropped, giving "a/b".
-		string[] array = relativePath.Replace('\\', '/').Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
+		string[] parts = relativePath.Replace('\\', '/').Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
 		// A colon in any segment is rejected, which blocks drive-relative forms such as "C:x" and
 		// alternate data stream names such as "file.txt:stream".
-		if (array.Length == 0 || Enumerable.Any(array, (string part) => part == "." || part == ".." || part.Contains(':')))
+		if (parts.Length == 0 || parts.Any(part => part == "." || part == ".." || part.Contains(':')))
 		{
 			throw new InvalidDataException("更新文件路径无效: " + relativePath);
 		}
-		return string.Join('/', array);
+		return string.Join('/', parts);
 	}
 
 	public static string ResolveUnderRoot(string root, string relativePath)
 	{
 		// Trailing separators are trimmed so the prefix test below can append exactly one
 		// separator; without it a root given as "C:\app\" would be compared against "C:\app\\".
-		string fullPath = Path.GetFullPath(root).TrimEnd(new char[2] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
-		string path = NormalizeRelativePath(relativePath).Replace('/', Path.DirectorySeparatorChar);
-		string fullPath2 = Path.GetFullPath(Path.Combine(fullPath, path));
+		string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+		string nativePath = NormalizeRelativePath(relativePath).Replace('/', Path.DirectorySeparatorChar);
+		string fullPath = Path.GetFullPath(Path.Combine(fullRoot, nativePath));
 		// The prefix includes the separator so a sibling such as "C:\app2\x" does not pass for
 		// root "C:\app"; a path equal to the root itself also fails.
-		if (!fullPath2.StartsWith(fullPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+		if (!fullPath.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 		{
 			throw new InvalidDataException("更新文件越出目标目录: " + relativePath);
 		}
-		return fullPath2;
+		return fullPath;
 	}
 
 	public static string ComputeSha256(string path)
@@ -181,37 +181,33 @@ public static partial class UpdateContract
 
 	public static List<UpdateFile> EnumerateFiles(string root)
 	{
-		string fullRoot = Path.GetFullPath(root).TrimEnd(new char[2] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
+		string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 		return Directory.EnumerateFiles(fullRoot, "*", SearchOption.AllDirectories)
-			.Select((string path) => new UpdateFile(Path.GetRelativePath(fullRoot, path).Replace('\\', '/'), new FileInfo(path).Length, ComputeSha256(path)))
-			.OrderBy((UpdateFile file) => file.Path, StringComparer.Ordinal)
+			.Select(path => new UpdateFile(Path.GetRelativePath(fullRoot, path).Replace('\\', '/'), new FileInfo(path).Length, ComputeSha256(path)))
+			.OrderBy(file => file.Path, StringComparer.Ordinal)
 			.ToList();
 	}
 
 	public static void VerifyTree(string root, IReadOnlyCollection<UpdateFile> expectedFiles)
 	{
-		Dictionary<string, UpdateFile> expected = expectedFiles.ToDictionary(delegate(UpdateFile file)
-{
-	string path = file.Path;
-	return NormalizeRelativePath(path);
-}, StringComparer.OrdinalIgnoreCase);
+		Dictionary<string, UpdateFile> expected = expectedFiles.ToDictionary(file => NormalizeRelativePath(file.Path), StringComparer.OrdinalIgnoreCase);
 		// GetRelativePath gives native separators, and normalisation turns them into the "/" form
 		// used as dictionary keys.
-		HashSet<string> actualPaths = Enumerable.ToHashSet(from path in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
-			select NormalizeRelativePath(Path.GetRelativePath(root, path)), StringComparer.OrdinalIgnoreCase);
+		HashSet<string> actualPaths = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+			.Select(path => NormalizeRelativePath(Path.GetRelativePath(root, path))).ToHashSet(StringComparer.OrdinalIgnoreCase);
 		// The set of files must match exactly; extra files fail just as missing ones do. Only the
 		// first five of each kind are listed in the message.
 		if (!actualPaths.SetEquals(expected.Keys))
 		{
-			IEnumerable<string> value = expected.Keys.Where((string path) => !actualPaths.Contains(path)).Take(5);
-			IEnumerable<string> value2 = actualPaths.Where((string path) => !expected.ContainsKey(path)).Take(5);
-			throw new InvalidDataException($"更新文件集合不一致; missing=[{string.Join(",", value)}] extra=[{string.Join(",", value2)}]");
+			IEnumerable<string> missing = expected.Keys.Where(path => !actualPaths.Contains(path)).Take(5);
+			IEnumerable<string> extra = actualPaths.Where(path => !expected.ContainsKey(path)).Take(5);
+			throw new InvalidDataException($"更新文件集合不一致; missing=[{string.Join(",", missing)}] extra=[{string.Join(",", extra)}]");
 		}
 		foreach (KeyValuePair<string, UpdateFile> item in expected)
 		{
-			string text = ResolveUnderRoot(root, item.Key);
-			FileInfo fileInfo = new FileInfo(text);
-			if (fileInfo.Length != item.Value.Bytes || !string.Equals(ComputeSha256(text), item.Value.Sha256, StringComparison.OrdinalIgnoreCase))
+			string path = ResolveUnderRoot(root, item.Key);
+			FileInfo fileInfo = new FileInfo(path);
+			if (fileInfo.Length != item.Value.Bytes || !string.Equals(ComputeSha256(path), item.Value.Sha256, StringComparison.OrdinalIgnoreCase))
 			{
 				throw new InvalidDataException("更新文件校验失败: " + item.Key);
 			}
@@ -222,9 +218,9 @@ public static partial class UpdateContract
 	{
 		try
 		{
-			HashSet<string> actualPaths = Enumerable.ToHashSet(from path in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
-				select NormalizeRelativePath(Path.GetRelativePath(root, path)), StringComparer.OrdinalIgnoreCase);
-			if (!actualPaths.SetEquals(files.Select((UpdateFile file) => NormalizeRelativePath(file.Path))))
+			HashSet<string> actualPaths = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+				.Select(path => NormalizeRelativePath(Path.GetRelativePath(root, path))).ToHashSet(StringComparer.OrdinalIgnoreCase);
+			if (!actualPaths.SetEquals(files.Select(file => NormalizeRelativePath(file.Path))))
 			{
 				return false;
 			}
@@ -241,13 +237,13 @@ public static partial class UpdateContract
 		// InvalidDataException instead of returning false.
 		foreach (UpdateFile file in files)
 		{
-			string text = ResolveUnderRoot(root, file.Path);
+			string path = ResolveUnderRoot(root, file.Path);
 			try
 			{
-				FileInfo fileInfo = new FileInfo(text);
+				FileInfo fileInfo = new FileInfo(path);
 				// Reparse points count as a mismatch, so a symlink pointing at a correct file
 				// still makes the install look altered.
-				if (!fileInfo.Exists || (fileInfo.Attributes & FileAttributes.ReparsePoint) != 0 || fileInfo.Length != file.Bytes || !string.Equals(ComputeSha256(text), file.Sha256, StringComparison.OrdinalIgnoreCase))
+				if (!fileInfo.Exists || (fileInfo.Attributes & FileAttributes.ReparsePoint) != 0 || fileInfo.Length != file.Bytes || !string.Equals(ComputeSha256(path), file.Sha256, StringComparison.OrdinalIgnoreCase))
 				{
 					return false;
 				}
@@ -267,7 +263,7 @@ public static partial class UpdateContract
 	public static void ExtractVerifiedZip(string zipPath, string destination, IReadOnlyCollection<UpdateFile> files)
 	{
 		Directory.CreateDirectory(destination);
-		HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		HashSet<string> extracted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		using ZipArchive zipArchive = ZipFile.OpenRead(zipPath);
 		foreach (ZipArchiveEntry entry in zipArchive.Entries)
 		{
@@ -278,15 +274,15 @@ public static partial class UpdateContract
 				continue;
 			}
 			string path = NormalizeRelativePath(entry.FullName);
-			if (!hashSet.Add(path))
+			if (!extracted.Add(path))
 			{
 				throw new InvalidDataException("更新包包含重复文件: " + path);
 			}
-			string text = ResolveUnderRoot(destination, path);
-			Directory.CreateDirectory(Path.GetDirectoryName(text));
+			string target = ResolveUnderRoot(destination, path);
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
 			using Stream source = entry.Open();
-			using FileStream destination2 = new FileStream(text, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-			source.CopyTo(destination2);
+			using FileStream output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+			source.CopyTo(output);
 		}
 		// Extraction itself does not check hashes; only this call compares the extracted tree with
 		// the manifest, and it also rejects zip entries the manifest does not list.
@@ -304,13 +300,13 @@ public static partial class UpdateContract
 		using ZipArchive archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
 		// EnumerateFiles returns files in ordinal path order and every timestamp is fixed below,
 		// so the same tree gives the same entry order and metadata each time.
-		foreach (UpdateFile item in EnumerateFiles(sourceRoot))
+		foreach (UpdateFile file in EnumerateFiles(sourceRoot))
 		{
-			string path = ResolveUnderRoot(sourceRoot, item.Path);
-			ZipArchiveEntry zipArchiveEntry = archive.CreateEntry(item.Path, CompressionLevel.Optimal);
-			zipArchiveEntry.LastWriteTime = new DateTimeOffset(2000, 1, 1, 0, 0, 0, TimeSpan.Zero);
+			string path = ResolveUnderRoot(sourceRoot, file.Path);
+			ZipArchiveEntry entry = archive.CreateEntry(file.Path, CompressionLevel.Optimal);
+			entry.LastWriteTime = new DateTimeOffset(2000, 1, 1, 0, 0, 0, TimeSpan.Zero);
 			using FileStream source = File.OpenRead(path);
-			using Stream destination = zipArchiveEntry.Open();
+			using Stream destination = entry.Open();
 			source.CopyTo(destination);
 		}
 	}
@@ -321,34 +317,34 @@ public static partial class UpdateContract
 	/// </summary>
 	public static byte[] Sign(ReadOnlySpan<byte> data, string privateKeyPem)
 	{
-		using ECDsa eCDsa = ECDsa.Create();
-		eCDsa.ImportFromPem(privateKeyPem);
-		return eCDsa.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+		using ECDsa ecdsa = ECDsa.Create();
+		ecdsa.ImportFromPem(privateKeyPem);
+		return ecdsa.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
 	}
 
 	public static bool VerifySignature(ReadOnlySpan<byte> data, ReadOnlySpan<byte> signature, string publicKeyPem)
 	{
-		using ECDsa eCDsa = ECDsa.Create();
-		eCDsa.ImportFromPem(publicKeyPem);
+		using ECDsa ecdsa = ECDsa.Create();
+		ecdsa.ImportFromPem(publicKeyPem);
 		// This returns false for a signature that does not verify, while a malformed PEM throws
 		// from ImportFromPem.
-		return eCDsa.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+		return ecdsa.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
 	}
 
 	public static void CopyDirectory(string source, string destination)
 	{
 		Directory.CreateDirectory(destination);
-		foreach (string item in Directory.EnumerateDirectories(source, "*", SearchOption.AllDirectories))
+		foreach (string directory in Directory.EnumerateDirectories(source, "*", SearchOption.AllDirectories))
 		{
-			Directory.CreateDirectory(Path.Combine(destination, Path.GetRelativePath(source, item)));
+			Directory.CreateDirectory(Path.Combine(destination, Path.GetRelativePath(source, directory)));
 		}
-		foreach (string item2 in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+		foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
 		{
-			string text = Path.Combine(destination, Path.GetRelativePath(source, item2));
-			Directory.CreateDirectory(Path.GetDirectoryName(text));
+			string target = Path.Combine(destination, Path.GetRelativePath(source, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
 			// overwrite is false, so copying into a destination that already holds a file of the
 			// same name throws.
-			File.Copy(item2, text, overwrite: false);
+			File.Copy(file, target, overwrite: false);
 		}
 	}
 
