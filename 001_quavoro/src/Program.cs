@@ -111,16 +111,16 @@ internal static class Program
         var cacheDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "quavoro", "updater-cache", updaterHash);
         Directory.CreateDirectory(cacheDirectory);
-        var dependency = Path.Combine(cacheDirectory, Path.GetFileName(current));
+        var cachedCopy = Path.Combine(cacheDirectory, Path.GetFileName(current));
         // The updater copies itself out of the install directory, because the install directory is
         // moved away during the update and a running executable inside it would block the move.
-        if (!File.Exists(dependency) || UpdateContract.ComputeSha256(dependency) != updaterHash)
-            File.Copy(current, dependency, overwrite: true);
+        if (!File.Exists(cachedCopy) || UpdateContract.ComputeSha256(cachedCopy) != updaterHash)
+            File.Copy(current, cachedCopy, overwrite: true);
         // The hash is checked again after copying, so a copy that was truncated or blocked is
         // never started.
-        if (UpdateContract.ComputeSha256(dependency) != updaterHash) throw new IOException("更新器复制校验失败");
+        if (UpdateContract.ComputeSha256(cachedCopy) != updaterHash) throw new IOException("更新器复制校验失败");
         const string ManifestUrl = "https://updates.example/rc1/launcher/latest/update-manifest.json";
-        var start = new ProcessStartInfo(dependency)
+        var start = new ProcessStartInfo(cachedCopy)
         {
             UseShellExecute = false,
             WorkingDirectory = cacheDirectory,
