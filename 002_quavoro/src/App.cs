@@ -128,17 +128,17 @@ public static class InstallRegistration
 
     public static void Register(string directory)
     {
-        var du = Path.GetFullPath(directory);
-        var mainExe = Path.Combine(du, "quavoro.exe");
-        var versionSource = Path.Combine(du, "client", "quavoro.dll");
+        var installDirectory = Path.GetFullPath(directory);
+        var mainExe = Path.Combine(installDirectory, "quavoro.exe");
+        var versionSource = Path.Combine(installDirectory, "client", "quavoro.dll");
         // Older layouts without client\quavoro.dll take the displayed version from the main
         // executable.
         if (!File.Exists(versionSource)) versionSource = mainExe;
-        var uninstallExe = Path.Combine(du, "卸载夏日忍界.exe");
+        var uninstallExe = Path.Combine(installDirectory, "卸载夏日忍界.exe");
         using var key = Registry.CurrentUser.CreateSubKey(Key)!;
         key.SetValue("DisplayName", "quavoro");
         key.SetValue("Publisher", "quavoro");
-        key.SetValue("InstallLocation", du);
+        key.SetValue("InstallLocation", installDirectory);
         key.SetValue("DisplayIcon", mainExe);
         key.SetValue("DisplayVersion", FileVersionInfo.GetVersionInfo(versionSource).ProductVersion ?? "");
         var command = "\"" + uninstallExe + "\"";
