@@ -21,7 +21,7 @@ public partial class UpdateProgressView
     }
     private void Window_Loaded(object? sender, RoutedEventArgs e)
     {
-        var area = System.Windows.SystemParameters.WorkArea;
+        var area = SystemParameters.WorkArea;
         // Shrinks the window to fit the work area with a 32-pixel margin but never enlarges it;
         // e.g. a work area 450 high gives scale (450-32)/360 ≈ 1.16, capped at 1.0.
         var scale = Math.Min(1.0, Math.Min((area.Width - 32) / Width, (area.Height - 32) / Height));
@@ -45,7 +45,7 @@ public partial class UpdateProgressView
         // so a late 40 after 80 still shows 80. Reset is the only way back to zero.
         _percent = Math.Max(_percent, Math.Clamp(percent, 0, 100));
         PercentText.Text = _percent + "%";
-        base.Title = "quavoro · 游戏更新 " + _percent + "%";
+        Title = "quavoro · 游戏更新 " + _percent + "%";
         // With client-area animation off in system settings, the bar jumps straight to the value
         // instead of easing over 220 ms.
         var duration = SystemParameters.ClientAreaAnimation ? TimeSpan.FromMilliseconds(220) : TimeSpan.Zero;
@@ -105,7 +105,7 @@ public partial class UpdateProgressView
         FailureActions.Visibility = Visibility.Visible;
         // A minimized window would not be seen, so it is restored before asking the user to
         // choose.
-        if (base.WindowState == WindowState.Minimized) base.WindowState = WindowState.Normal;
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         Activate();
         RetryButton.Focus();
     }
@@ -126,7 +126,7 @@ public partial class UpdateProgressView
         }
         else
         {
-            base.WindowState = WindowState.Minimized;
+            WindowState = WindowState.Minimized;
         }
     }
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -141,7 +141,7 @@ public partial class UpdateProgressView
         }
         else
         {
-            base.WindowState = WindowState.Minimized;
+            WindowState = WindowState.Minimized;
         }
         e.Handled = true;
     }
@@ -151,7 +151,7 @@ public partial class UpdateProgressView
         if (e.OriginalSource is System.Windows.Controls.Button) return;
         if (e.LeftButton == MouseButtonState.Pressed) DragMove();
     }
-    private void Minimize_Click(object sender, RoutedEventArgs e) => base.WindowState = WindowState.Minimized;
+    private void Minimize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     private void Retry_Click(object sender, RoutedEventArgs e) => _failure?.TrySetResult(true);
     private void Later_Click(object sender, RoutedEventArgs e) => _failure?.TrySetResult(false);
 }
