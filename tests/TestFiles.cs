@@ -8,7 +8,7 @@ internal static class TestFiles
     // The tests run from tests/bin/<configuration>/net8.0.
     private static readonly DirectoryInfo Output = new(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
     public static readonly string Root = Output.Parent!.Parent!.Parent!.Parent!.FullName;
-    public static readonly string UpdaterDll = Path.Combine(Root, "001_quavoro", "bin", Output.Parent!.Name,
+    public static readonly string UpdaterDll = Path.Combine(Root, "quavoro.更新器", "bin", Output.Parent!.Name,
         "net8.0-windows", "quavoro.更新器.dll");
 
     public static string NewDirectory()
